@@ -26,7 +26,7 @@ internal static class HarmonyIl
     /// replacements do not shift them.
     /// </para>
     /// </summary>
-    public static bool TryReplace(List<CodeInstruction> code, IlPattern pattern, int offset, Func<CodeInstruction[]> replacement)
+    public static bool TryReplace(this List<CodeInstruction> code, IlPattern pattern, int offset, Func<CodeInstruction[]> replacement)
     {
         // The op list maps index-for-index onto code, so match indices address code directly.
         var matches = pattern.FindAll(code.Select(ToOp).ToList());

@@ -22,5 +22,5 @@ internal static class JllPropNavMeshIl
     /// vanilla.
     /// </summary>
     public static readonly IlPattern Build = new("JRandomPropPlacer.SpawnProps: BuildNavMesh on the outdoor and custom surfaces", 2,
-        new IlStep("call", Member: "BuildNavMesh"));
+        new IlStep("callvirt", Member: "BuildNavMesh"));
 }

@@ -19,7 +19,7 @@ internal static class PortableMapPatches
     /// <summary>
     /// The portable map stays off whenever a plugin with this GUID is loaded.
     /// </summary>
-    public const string RestoreMapperGuid = "examplemodder.lethalcompany.restoremapper";
+    public const string RestoreMapperGuid = "butterystancakes.lethalcompany.restoremapper";
 
     /// <summary>The game's Mapper item.</summary>
     private const string ItemAssetName = "MapDevice";

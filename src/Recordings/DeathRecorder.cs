@@ -26,6 +26,36 @@ internal sealed class DeathRecorder : MonoBehaviour
 
     private void OnDestroy() => screen.Dispose();
 
+    private void Update()
+    {
+        // Files written off the game thread are handed on here, on the game thread.
+        while (finished.TryDequeue(out var file)) RecordingNetwork.Deliver(file);
+
+        var player = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+        if (player == null || StartOfRound.Instance == null)
+        {
+            // No round to record: whatever was pending is given up.
+            if (capturing) SetCapturing(false, player);
+            snapshotAt = null;
+            wasDead = false;
+            return;
+        }
+
+        // The moment of death: capturing goes on for the seconds after it, then the snapshot.
+        if (player.isPlayerDead && !wasDead && capturing) snapshotAt = Time.time + RecordingRules.SecondsAfterDeath;
+        wasDead = player.isPlayerDead;
+        if (snapshotAt is { } at && Time.time >= at)
+        {
+            snapshotAt = null;
+            Snapshot(player);
+            SetCapturing(false, player);
+        }
+
+        var wanted = snapshotAt != null || (!player.isPlayerDead && RecordingState.RecordMyDeaths);
+        if (wanted != capturing) SetCapturing(wanted, player);
+        if (capturing) screen.Tick(Time.deltaTime);
+    }
+
     private void SetCapturing(bool on, PlayerControllerB player)
     {
         // Only on the off-to-on edge: the screen buffer is cleared and the tap is attached to the
@@ -56,8 +86,8 @@ internal sealed class DeathRecorder : MonoBehaviour
         // Frames older than the audio start are skipped, and each frame's time becomes
         // milliseconds from that start, so picture and sound line up.
         var frames = screen.Since((long)(Math.Ceiling(start * Stopwatch.Frequency)))
-            .OrderBy(f => f.Timestamp)
-            .Select(f => new VideoFrame((int)Math.Round((Seconds(f.Timestamp) - start) * 1000), f.Jpeg))
+            .OrderBy(f => f.Ticks)
+            .Select(f => new VideoFrame((int)Math.Round((Seconds(f.Ticks) - start) * 1000), f.File))
             .ToList();
 
         var round = StartOfRound.Instance;

@@ -13,14 +13,14 @@ internal static class StaminaIl
         1,
         new IlStep("ldarg.0"),
         new IlStep("ldfld", "sprintMeter"),
-        new IlStep("ldc.r4", Constant: 0.3f));
+        new IlStep("ldc.r4", Number: 0.3f));
 
     public static readonly IlPattern RecoverThreshold = new(
         "LateUpdate: recover threshold 0.2",
         1,
         new IlStep("ldarg.0"),
         new IlStep("ldfld", "sprintMeter"),
-        new IlStep("ldc.r4", Constant: 0.2f));
+        new IlStep("ldc.r4", Number: 0.2f));
 
     /// <summary>
     /// This pattern has no constant: the drain is found by the sprintTime load that feeds a
@@ -36,6 +36,6 @@ internal static class StaminaIl
         "Jump_performed: jump cost 0.08",
         1,
         new IlStep("ldfld", "sprintMeter"),
-        new IlStep("ldc.r4", Constant: 0.08f),
+        new IlStep("ldc.r4", Number: 0.08f),
         new IlStep("sub"));
 }
