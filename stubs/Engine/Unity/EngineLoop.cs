@@ -82,8 +82,8 @@ public static class EngineLoop
         {
             case GameObject gameObject:
                 foreach (var child in gameObject.transform.Children.ToList()) DestroyNow(child.gameObject);
-                foreach (var component in gameObject.Components.ToList()) DestroyNow(component);
-                gameObject.destroyed = true;
+                foreach (var component in gameObject.Components.Where(c => c is not Transform).ToList()) DestroyNow(component);
+                gameObject.transform.destroyed = gameObject.destroyed = true;
                 gameObject.transform.SetParent(null, false);
                 Objects.Remove(gameObject);
                 break;
@@ -113,7 +113,7 @@ public static class EngineLoop
         if (Messages.TryGetValue((type, message), out var found)) return found;
         const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
         for (var t = type; t != null && found == null && t != typeof(Component); t = t.BaseType)
-            found = t.GetMethods(flags).FirstOrDefault(m => m.Name == message);
+            found = t.GetMethods(flags).FirstOrDefault(m => m.Name == message && m.GetParameters().Length == (message == "OnAudioFilterRead" ? 2 : 0));
         return Messages[(type, message)] = found;
     }
 
