@@ -285,12 +285,18 @@ internal static class Commands
 
     private static void Leave()
     {
-        foreach (var root in Scene.Roots) Object.Destroy(root);
+        LeaveScene("You left the lobby.");
         StandInGame.Frames(1);
         NetworkManager.Singleton.Shutdown();
+    }
+
+    /// <summary>The ship scene goes at the end of the frame (StartOfRound's OnDestroy); also when the host is gone.</summary>
+    internal static void LeaveScene(string message)
+    {
+        foreach (var root in Scene.Roots) Object.Destroy(root);
         StandInInput.SprintHeld = false;
         StandInGame.Left = true;
-        Say("You left the lobby.");
+        Say(message);
     }
 
     private static void Quit()

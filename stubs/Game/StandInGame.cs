@@ -74,6 +74,9 @@ public static class StandInGame
             throw new InvalidOperationException($"Could not {(options.Host ? "host" : "join")} on port {options.Port}.");
         if (network.LocalClientId > 3) throw new InvalidOperationException("The lobby is full (4 players).");
         network.CustomMessagingManager.RegisterNamedMessageHandler(StateSync.Message, StateSync.Receive);
+        // A client whose host is gone is out of the lobby, as the game returns to its menu.
+        if (!options.Host)
+            network.OnClientDisconnectCallback += id => { if (id == NetworkManager.ServerClientId && !Left) Commands.LeaveScene("The host is gone; you are out of the lobby."); };
         if (options.Host && !File.Exists(Path.Combine(data, options.Save))) ES3.Save("DaysSpent", 0, options.Save);
 
         Scene = Scene.Build(options, network.LocalClientId);
