@@ -52,7 +52,7 @@ namespace Multipla.Tests
             var frames = Enumerable.Range(0, 3).Select(i => new VideoFrame(i * 500, Jpeg(i))).ToArray();
             var file = RecordingFile.Write(new Recording(info, frames, 16000, new short[16000], new short[0]));
             Save(RecordingRules.OwnFolder, RecordingRules.FileName(info), file);
-            Save("LCSaveFile1", RecordingRules.FileName(info), file);
+            Save("SaveFile1", RecordingRules.FileName(info), file);
             Save(RecordingRules.OthersFolder, "zepsute" + RecordingFile.Extension, new byte[] { 1, 2, 3 });
 
             using var server = new RecordingServer(root, FreePort(), warnings.Add);
@@ -66,7 +66,7 @@ namespace Multipla.Tests
             Assert.Equal(2, item.GetProperty("framesPerSecond").GetInt32());
             Assert.Equal((8, 6), (item.GetProperty("width").GetInt32(), item.GetProperty("height").GetInt32()));
             Assert.Equal(new[] { 0, 500, 1000 }, item.GetProperty("frameTimesMs").EnumerateArray().Select(t => t.GetInt32()));
-            Assert.Equal(new[] { "Save LCSaveFile1", "Own Moje" }, item.GetProperty("sources").EnumerateArray()
+            Assert.Equal(new[] { "Save SaveFile1", "Own Moje" }, item.GetProperty("sources").EnumerateArray()
                 .Select(s => s.GetProperty("kind").GetString() + " " + s.GetProperty("name").GetString()));
             Assert.Contains(warnings, w => w.Contains("zepsute"));
 
