@@ -66,7 +66,7 @@ namespace Multipla.Tests
             Assert.Equal(2, item.GetProperty("framesPerSecond").GetInt32());
             Assert.Equal((8, 6), (item.GetProperty("width").GetInt32(), item.GetProperty("height").GetInt32()));
             Assert.Equal(new[] { 0, 500, 1000 }, item.GetProperty("frameTimesMs").EnumerateArray().Select(t => t.GetInt32()));
-            Assert.Equal(new[] { "Save SaveFile1", "Own Moje" }, item.GetProperty("sources").EnumerateArray()
+            Assert.Equal(new[] { "Own Moje", "Save SaveFile1" }, item.GetProperty("sources").EnumerateArray()
                 .Select(s => s.GetProperty("kind").GetString() + " " + s.GetProperty("name").GetString()));
             Assert.Contains(warnings, w => w.Contains("zepsute"));
 
