@@ -34,7 +34,7 @@ internal static class RoundProfiler
     /// <summary>Keeps one timing for the current round.</summary>
     public static void Record(string name, double ms)
     {
-        if (enabled == null || !enabled.Value) return;
+        if (!enabled.Value) return;
         var (count, total, longest) = Entries.GetValueOrDefault(name);
         Entries[name] = (count + 1, total + ms, System.Math.Max(longest, ms));
     }

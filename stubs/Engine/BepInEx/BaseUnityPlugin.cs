@@ -17,7 +17,7 @@ public abstract class BaseUnityPlugin : MonoBehaviour
         var metadata = GetType().GetCustomAttribute<BepInPlugin>()
             ?? throw new InvalidOperationException($"{GetType().FullName} has no [BepInPlugin] attribute.");
         if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out var info))
-            info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
+            info = new PluginInfo { Metadata = metadata };
         info.Instance = this;
         Info = info;
         Logger = new ManualLogSource(metadata.Name);

@@ -14,7 +14,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 }
 
@@ -43,7 +42,7 @@ namespace BepInEx.Bootstrap
                 .Where(p => p.Metadata != null)
                 .ToList();
             foreach (var (_, metadata) in plugins)
-                PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata, Location = assembly.Location };
+                PluginInfos[metadata.GUID] = new PluginInfo { Metadata = metadata };
 
             var manager = new GameObject("BepInEx_Manager");
             Object.DontDestroyOnLoad(manager);

@@ -17,19 +17,14 @@ public class ConfigDescription
 
 public abstract class AcceptableValueBase
 {
-    protected AcceptableValueBase(Type valueType) => ValueType = valueType;
-
-    public Type ValueType { get; }
-
     public abstract object Clamp(object value);
-    public abstract bool IsValid(object value);
     // One comment line for the .cfg file.
     public abstract string ToDescriptionString();
 }
 
 public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
 {
-    public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+    public AcceptableValueRange(T minValue, T maxValue)
     {
         if (maxValue.CompareTo(minValue) < 0) throw new ArgumentException("maxValue is below minValue.");
         MinValue = minValue;
@@ -45,8 +40,6 @@ public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
         if (MaxValue.CompareTo(value) < 0) return MaxValue;
         return value;
     }
-
-    public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
 
     public override string ToDescriptionString() =>
         $"# Acceptable value range: From {ConfigFile.ToText(MinValue)} to {ConfigFile.ToText(MaxValue)}";

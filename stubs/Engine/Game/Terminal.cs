@@ -21,7 +21,6 @@ public class TerminalKeyword : ScriptableObject
     public string word;
     public bool isVerb;
     public CompatibleNoun[] compatibleNouns = Array.Empty<CompatibleNoun>();
-    public TerminalNode specialKeywordResult;
 }
 
 [Serializable]
@@ -67,12 +66,7 @@ public class Terminal : MonoBehaviour
             var noun = keyword.compatibleNouns.FirstOrDefault(n => Matches(n.noun, words[1]));
             if (noun != null) return noun.result;
         }
-        if (keyword?.specialKeywordResult != null) return keyword.specialKeywordResult;
-
-        // A noun alone stands for the verb that takes it ("mapper" is "buy mapper").
-        var implied = terminalNodes.allKeywords.Where(k => k.isVerb).SelectMany(k => k.compatibleNouns)
-            .FirstOrDefault(n => Matches(n.noun, words[0]));
-        return implied?.result ?? terminalNodes.specialNodes[0];
+        return terminalNodes.specialNodes[0];
     }
 
     /// <summary>Shows the node on the screen and carries out a purchase; returns the text shown.</summary>

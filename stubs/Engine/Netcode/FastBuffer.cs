@@ -23,8 +23,7 @@ public sealed class FastBufferWriter : IDisposable
 
     public int Position { get; private set; }
     public int Length => Position;
-    public int Capacity => buffer.Length;
-    public int MaxCapacity { get; }
+    private int MaxCapacity { get; }
 
     // Raw little-endian bytes of bool, byte, int, long, float, enums...
     public void WriteValueSafe<T>(in T value) where T : unmanaged =>

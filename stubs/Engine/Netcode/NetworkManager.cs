@@ -24,7 +24,7 @@ public class NetworkManager : MonoBehaviour
     private const int JoinTimeoutMs = 5000;
 
     private Session session;
-    private readonly List<ulong> announced = new(); // ids the callbacks were raised for
+    private readonly List<ulong> announced = new(); // ids already known, so each leaving one is announced once
 
     public static NetworkManager Singleton { get; private set; }
 
@@ -40,9 +40,7 @@ public class NetworkManager : MonoBehaviour
     public CustomMessagingManager CustomMessagingManager { get; private set; }
     public NetworkSpawnManager SpawnManager { get; } = new();
 
-    // Main thread, whenever an id enters or leaves ConnectedClientsIds; the first frame after a start
-    // announces the ids already there (this one included).
-    public event Action<ulong> OnClientConnectedCallback;
+    // Main thread, whenever an id leaves ConnectedClientsIds.
     public event Action<ulong> OnClientDisconnectCallback;
 
     private void Awake()
@@ -169,11 +167,7 @@ public class NetworkManager : MonoBehaviour
             announced.Remove(id);
             OnClientDisconnectCallback?.Invoke(id);
         }
-        foreach (var id in ConnectedClientsIds.Except(announced).ToList())
-        {
-            announced.Add(id);
-            OnClientConnectedCallback?.Invoke(id);
-        }
+        announced.AddRange(ConnectedClientsIds.Except(announced).ToList());
     }
 
     // Main thread: a socket closed. On the host a client left; on a client the host is gone.

@@ -16,16 +16,6 @@ public class NetworkObject : MonoBehaviour
     public ulong NetworkObjectId { get; set; }
     public ulong OwnerClientId { get; set; }
 
-    public bool IsSpawned
-    {
-        get
-        {
-            var manager = NetworkManager.Singleton;
-            return manager != null && manager.SpawnManager.SpawnedObjects.TryGetValue(NetworkObjectId, out var spawned)
-                && ReferenceEquals(spawned, this);
-        }
-    }
-
     // Stand-in: registers the object under id in SpawnManager.SpawnedObjects, owned by owner.
     public void Spawn(ulong id, ulong owner)
     {

@@ -55,7 +55,6 @@ public sealed class GameObject : Object
 
     public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
     public Component GetComponent(Type type) => Components.FirstOrDefault(type.IsInstanceOfType);
-    public T[] GetComponents<T>() => Components.OfType<T>().ToArray();
 
     public bool TryGetComponent<T>(out T component)
     {
@@ -118,7 +117,6 @@ public class Component : Object
     public T GetComponent<T>() => gameObject.GetComponent<T>();
     public Component GetComponent(Type type) => gameObject.GetComponent(type);
     public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
-    public T[] GetComponents<T>() => gameObject.GetComponents<T>();
     public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
 
     internal Component CloneFor(GameObject owner)
@@ -166,8 +164,6 @@ public sealed class Transform : Component
     public Quaternion localRotation { get; set; } = Quaternion.identity;
 
     public Transform parent { get => parentTransform; set => SetParent(value, true); }
-    public int childCount => Children.Count;
-    public Transform GetChild(int index) => Children[index];
 
     public Vector3 position
     {

@@ -95,9 +95,6 @@ public struct Color
 
     public static Color black => new(0, 0, 0);
     public static Color white => new(1, 1, 1);
-    public static Color red => new(1, 0, 0);
-    public static Color green => new(0, 1, 0);
-    public static Color blue => new(0, 0, 1);
 
     public static implicit operator Color32(Color c) => new(To(c.r), To(c.g), To(c.b), To(c.a));
     public static implicit operator Color(Color32 c) => new(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
@@ -119,13 +116,8 @@ public struct Rect
 
 public static class Mathf
 {
-    public const float PI = MathF.PI;
     public static int RoundToInt(float f) => (int)MathF.Round(f, MidpointRounding.ToEven);
     public static float Clamp01(float value) => Math.Clamp(value, 0f, 1f);
     public static float Clamp(float value, float min, float max) => Math.Clamp(value, min, max);
-    public static float Min(float a, float b) => Math.Min(a, b);
-    public static float Max(float a, float b) => Math.Max(a, b);
-    public static float Abs(float f) => Math.Abs(f);
-    public static float Sin(float f) => MathF.Sin(f);
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
 }

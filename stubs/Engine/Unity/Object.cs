@@ -29,7 +29,7 @@ public class Object
     public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
     public override string ToString() => name;
 
-    /// <summary>Destroyed at the end of the frame (at once outside a frame's message loop is not needed).</summary>
+    /// <summary>Destroyed at the end of the frame.</summary>
     public static void Destroy(Object obj)
     {
         if (obj is not null && !obj.destroyed) EngineLoop.PendingDestroy.Add(obj);
@@ -49,8 +49,6 @@ public class Object
             ? (T)(Object)copy.GetComponent(component.GetType())
             : (T)(Object)copy;
     }
-
-    public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
 
     public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
 

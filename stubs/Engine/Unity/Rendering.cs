@@ -58,15 +58,8 @@ namespace UnityEngine
 
     public sealed class Animator : Behaviour
     {
-        /// <summary>Stand-in: how many triggers were set, and the last one.</summary>
-        public int StandInTriggers { get; private set; }
-        public string StandInLastTrigger { get; private set; }
-
-        public void SetTrigger(string name)
-        {
-            StandInTriggers++;
-            StandInLastTrigger = name;
-        }
+        /// <summary>Nothing is drawn, so a transition has nothing to play.</summary>
+        public void SetTrigger(string name) { }
     }
 }
 

@@ -38,7 +38,6 @@ namespace UnityEngine
             return true;
         }
 
-        public Color32[] GetPixels32() => (Color32[])pixels.Clone();
         public void SetPixels32(Color32[] colors) => SetPixels32(0, 0, width, height, colors);
 
         public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
@@ -46,9 +45,6 @@ namespace UnityEngine
             for (var row = 0; row < blockHeight; row++)
                 Array.Copy(colors, row * blockWidth, pixels, (y + row) * width + x, blockWidth);
         }
-
-        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
 
         /// <summary>Pixels already live in the texture; nothing is uploaded.</summary>
         public void Apply(bool updateMipmaps = true) { }
@@ -125,8 +121,6 @@ namespace UnityEngine
 
         public static byte[] EncodeToPNG(this Texture2D tex) => Encode(ToBytes(tex.pixels), tex.width, tex.height, null);
 
-        public static byte[] EncodeToJPG(this Texture2D tex, int quality = 75) => Encode(ToBytes(tex.pixels), tex.width, tex.height, quality);
-
         /// <summary>RGBA bytes, bottom row first, into a real JPEG.</summary>
         public static byte[] EncodeArrayToJPG(Array array, GraphicsFormat format, uint width, uint height, uint rowBytes = 0, int quality = 75) =>
             Encode((byte[])array, (int)width, (int)height, quality);
@@ -183,7 +177,6 @@ namespace UnityEngine.Rendering
     {
         internal byte[] data;
         public bool hasError => data == null;
-        public bool done => true;
         public NativeArray<T> GetData<T>(int layer = 0) where T : struct => new((T[])(object)data);
     }
 
