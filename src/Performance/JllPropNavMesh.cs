@@ -71,9 +71,10 @@ internal static class JllPropNavMesh
     public static void Rebuild(NavMeshSurface surface)
     {
         // Takes the surface the replaced instance call would have been invoked on, so the static
-        // call consumes the same stack value.
+        // call consumes the same stack value. A background build of the surface still pending is
+        // finished blocking instead, so its older data is not swapped in afterwards.
         if (Active) BackgroundNavMesh.Start(surface, "JLL JRandomPropPlacer");
-        else surface.BuildNavMesh();
+        else if (!BackgroundNavMesh.FinishNow(surface)) surface.BuildNavMesh();
     }
 
     private static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)

@@ -107,13 +107,14 @@ internal static class OutsideNavMesh
         // Cleared first so that this prefix handles a pending surface only once.
         var surface = pendingSurface;
         pendingSurface = null;
-        // When FinishNow returns false, no build is pending for this surface and the flag is left
-        // alone.
-        if (surface == null || !BackgroundNavMesh.FinishNow(surface)) return;
+        if (surface == null) return;
+        // When FinishNow returns false, a newer caller (JLL's prop placer) superseded this rebuild
+        // and has rebuilt the surface by now; Finished never runs then.
+        bool finishedNow = BackgroundNavMesh.FinishNow(surface);
 
-        // The cancelled async build never reaches SwapIn's swap or Finished, so the flag is set
-        // here.
+        // The cancelled or superseded async build never reaches SwapIn's swap or Finished, so the
+        // flag is set here.
         __instance.bakedNavMesh = true;
-        Plugin.Log.LogWarning("Outdoor navmesh was still rebuilding when enemy nests were placed; finished it on the main thread.");
+        if (finishedNow) Plugin.Log.LogWarning("Outdoor navmesh was still rebuilding when enemy nests were placed; finished it on the main thread.");
     }
 }

@@ -84,6 +84,19 @@ public class NavMeshTests
         Object.Destroy(fresh.gameObject);
     }
 
+    // The prop placer's background rebuild supersedes the landing rebuild of the same surface:
+    // once it is swapped in, placing nests counts the navmesh as baked, with no warning.
+    [Fact]
+    public void PropPlacerSupersedesTheLandingRebuild()
+    {
+        using var host = new GameProcess("host", Temp.Port(), "", "--plugins", JllPropNavMesh.JllGuid);
+        host.WaitFor("[Game] Hosting");
+        Assert.Contains("OutsideAINode: data #1, builds 0, pending 1", host.Run("land\nnavmesh", "\nbakedNavMesh"));
+        var nests = host.Run("wait 0.6\nnests", "nests placed");
+        Assert.Contains("(bakedNavMesh True)", nests);
+        Assert.DoesNotContain("Warning", nests);
+    }
+
     // With the navmesh plugin loaded the outdoor build stays vanilla (blocking); with the prop
     // plugin loaded both SpawnProps rebuilds go to the background; the round profiler logs
     // them at takeoff.

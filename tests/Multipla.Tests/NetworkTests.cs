@@ -47,7 +47,10 @@ public class NetworkTests
 
         Assert.Contains("Mapper for $300", client.Run("terminal buy mapper", "CONFIRM"));
         client.Run("land", "props placed");
-        Assert.Matches(@"Navmesh CustomNavMesh: data #\d+, builds 1, pending 0", client.Run("navmesh", "bakedNavMesh"));
+        // The landing's background build is finished blocking by the prop placer, not swapped in later.
+        var navmesh = client.Run("wait 0.6\nnavmesh", "bakedNavMesh");
+        Assert.Matches(@"Navmesh OutsideAINode: data #\d+, builds 1, pending 0", navmesh);
+        Assert.Matches(@"Navmesh CustomNavMesh: data #\d+, builds 1, pending 0", navmesh);
 
         client.Run("sprint on", "sprint key");
         client.Run("wait 7", "Waited 7 s.");
