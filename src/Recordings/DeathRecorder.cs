@@ -35,14 +35,22 @@ internal sealed class DeathRecorder : MonoBehaviour
         if (player == null || StartOfRound.Instance == null)
         {
             // No round to record: whatever was pending is given up.
-            if (capturing) SetCapturing(false, player);
+            if (capturing)
+            {
+                SetCapturing(false, player);
+            }
+
             snapshotAt = null;
             wasDead = false;
             return;
         }
 
         // The moment of death: capturing goes on for the seconds after it, then the snapshot.
-        if (player.isPlayerDead && !wasDead && capturing) snapshotAt = Time.time + RecordingRules.SecondsAfterDeath;
+        if (player.isPlayerDead && !wasDead && capturing)
+        {
+            snapshotAt = Time.time + RecordingRules.SecondsAfterDeath;
+        }
+
         wasDead = player.isPlayerDead;
         if (snapshotAt is { } at && Time.time >= at)
         {
@@ -52,8 +60,15 @@ internal sealed class DeathRecorder : MonoBehaviour
         }
 
         var wanted = snapshotAt != null || (!player.isPlayerDead && RecordingState.RecordMyDeaths);
-        if (wanted != capturing) SetCapturing(wanted, player);
-        if (capturing) screen.Tick(Time.deltaTime);
+        if (wanted != capturing)
+        {
+            SetCapturing(wanted, player);
+        }
+
+        if (capturing)
+        {
+            screen.Tick(Time.deltaTime);
+        }
     }
 
     private void SetCapturing(bool on, PlayerControllerB player)

@@ -113,7 +113,6 @@ internal static class Commands
 
     private static void Land()
     {
-        Scene.Round.shipHasLanded = true;
         Say($"The ship lands on {Scene.Round.currentLevel.PlanetName}.");
         RoundManager.Instance.SpawnOutsideHazards();
         if (Chainloader.PluginInfos.ContainsKey("JacobG5.JLL")) Object.FindObjectOfType<JRandomPropPlacer>().SpawnProps();
@@ -156,7 +155,6 @@ internal static class Commands
             return;
         }
         map.playerHeldBy = Me;
-        map.isHeld = true;
         Me.currentlyHeldObjectServer = map;
         Me.carryWeight += map.itemProperties.weight - 1f;
         map.EquipItem();

@@ -47,22 +47,20 @@ internal sealed class Scene
         var quickMenu = Child(systems, "QuickMenu").AddComponent<QuickMenuManager>();
 
         // Item assets; the Mapper is in the game but not in the shop.
-        var flashlight = Asset("Flashlight", "Flashlight", 15);
         var pro = Asset("ProFlashlight", "Pro-flashlight", 25);
         AudioClip Sound(string name) => AudioClip.Create("ProFlashlight" + name, 4800, 1, 48000, false);
         (pro.grabSFX, pro.dropSFX, pro.pocketSFX) = (Sound("Grab"), Sound("Drop"), Sound("Pocket"));
-        var shovel = Asset("Shovel", "Shovel", 30);
         var mapper = Asset("MapDevice", "Mapper", 150);
         mapper.weight = 1.04f;
         mapper.requiresBattery = true;
         mapper.toolTips = new[] { "Snapshot : [RMB]" };
         var items = ScriptableObject.CreateInstance<AllItemsList>();
-        items.itemsList.AddRange(new[] { flashlight, pro, shovel, mapper });
+        items.itemsList.AddRange(new[] { pro, mapper });
 
         var terminalObject = scene.Root("Terminal");
         var terminal = scene.Terminal = terminalObject.AddComponent<Terminal>();
         terminal.screenText = Child(terminalObject, "ScreenText").AddComponent<TMP_InputField>();
-        terminal.buyableItemsList = new[] { flashlight, pro, shovel };
+        terminal.buyableItemsList = new[] { pro };
         terminal.terminalNodes = Keywords();
 
         var outside = scene.Root("OutsideAINode");
@@ -101,7 +99,6 @@ internal sealed class Scene
             player.quickMenuManager = quickMenu;
             var corpse = Child(players, $"Body of player {id}");
             player.deadBody = corpse.AddComponent<DeadBodyInfo>();
-            player.deadBody.playerScript = player;
             corpse.SetActive(false);
 
             var device = Child(things, $"Mapper ({id})", Spot("ship", id) + new Vector3(0f, 1f, 0.5f));
@@ -119,7 +116,6 @@ internal sealed class Scene
         var ship = scene.Root("Ship");
         var round = scene.Round = ship.AddComponent<StartOfRound>();
         round.allItemsList = items;
-        round.allPlayerScripts = scene.Players;
         round.currentLevel = ScriptableObject.CreateInstance<SelectableLevel>();
         round.currentLevel.PlanetName = "Stand-in Moon";
         round.voiceChatModule = scene.Comms = Child(ship, "VoiceChat").AddComponent<DissonanceComms>();
@@ -188,7 +184,7 @@ internal sealed class Scene
         var deny = Word("Deny", "deny");
         var denied = Node("\nThe order is cancelled.\n\n");
         var buy = Word("Buy", "buy", true);
-        var nouns = new[] { ("Flashlight", "flashlight", 0), ("ProFlashlight", "pro-flashlight", 1), ("Shovel", "shovel", 2), ("Mapper", "mapper", -1) }
+        var nouns = new[] { ("ProFlashlight", "pro-flashlight", 0), ("Mapper", "mapper", -1) }
             .Select(n =>
             {
                 var ask = Node("\nYou want to order [item] for $[cost].\nPlease CONFIRM or DENY.\n\n", n.Item3);

@@ -95,7 +95,7 @@ internal static class StateSync
         if (!held && map.playerHeldBy == player) player.DropAllHeldItems();
         if (held && (map.playerHeldBy != player || pocketed != map.isPocketed))
         {
-            (map.playerHeldBy, map.isHeld, player.currentlyHeldObjectServer) = (player, true, map);
+            (map.playerHeldBy, player.currentlyHeldObjectServer) = (player, map);
             if (pocketed) map.PocketItem(); else map.EquipItem();
         }
         map.isBeingUsed = state.Flags.HasFlag(Flags.On);

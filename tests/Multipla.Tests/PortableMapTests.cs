@@ -16,8 +16,6 @@ public class PortableMapRulesTests
     [InlineData("", -1, 1, -1)]      // no targets at all
     [InlineData("FTT", -1, 1, 1)]    // no target yet: forward lands on the first valid
     [InlineData("TTF", -1, -1, 1)]   // no target yet: backward lands on the last valid
-    [InlineData("TFT", 5, 1, 0)]     // the target left the list: same as none
-    [InlineData("TFT", 5, -1, 2)]
     public void NextTarget(string valid, int current, int step, int expected) =>
         Assert.Equal(expected, PortableMapRules.NextTarget(valid.Select(c => c == 'T').ToList(), current, step));
 

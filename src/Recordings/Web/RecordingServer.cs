@@ -285,7 +285,7 @@ namespace Multipla.Recordings.Web
             foreach (var (item, layout) in entries)
             {
                 var (info, facts) = (item.Facts.Info, item.Facts);
-                json.StartObject().Property("id", item.Id).Property("file", item.FileName).Property("player", info.Player)
+                json.StartObject().Property("id", item.Id).Property("player", info.Player)
                     .Property("moon", info.Moon).Property("day", info.Day).Property("cause", info.Cause)
                     .Property("recordedAt", info.RecordedAtUtc.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture))
                     .Property("durationMs", facts.DurationMs).Property("duration", RecordingRules.Clock(facts.DurationMs))

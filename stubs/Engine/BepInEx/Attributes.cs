@@ -28,12 +28,5 @@ public class BepInDependency : Attribute
         SoftDependency = 2,
     }
 
-    public BepInDependency(string DependencyGUID, DependencyFlags flags = DependencyFlags.HardDependency)
-    {
-        this.DependencyGUID = DependencyGUID;
-        Flags = flags;
-    }
-
-    public string DependencyGUID { get; }
-    public DependencyFlags Flags { get; }
+    public BepInDependency(string DependencyGUID, DependencyFlags flags = DependencyFlags.HardDependency) { }
 }

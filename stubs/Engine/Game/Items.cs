@@ -41,7 +41,6 @@ public class GrabbableObject : NetworkBehaviour
 {
     public Item itemProperties;
     public PlayerControllerB playerHeldBy;
-    public bool isHeld;
     public bool isPocketed;
     public bool isBeingUsed;
     public Battery insertedBattery;
@@ -96,7 +95,6 @@ public class GrabbableObject : NetworkBehaviour
     {
         if (IsOwner && !isPocketed) HUDManager.Instance.ClearControlTips();
         playerHeldBy = null;
-        isHeld = false;
         isPocketed = false;
         EnableItemMeshes(true);
     }

@@ -18,9 +18,7 @@ public class StartOfRound : MonoBehaviour
     public DissonanceComms voiceChatModule;
     public SelectableLevel currentLevel;
     public EndOfGameStats gameStats = new();
-    public PlayerControllerB[] allPlayerScripts;
     public PlayerControllerB localPlayerController;
-    public bool shipHasLanded;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Awake()
@@ -44,7 +42,6 @@ public class StartOfRound : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShipLeave()
     {
-        shipHasLanded = false;
         gameStats.daysSpent++;
         Console.Out.WriteLine($"[Game] The ship leaves {currentLevel.PlanetName}; {gameStats.daysSpent} day(s) spent.");
     }
@@ -90,13 +87,11 @@ public class EndOfGameStats
 
 public enum CauseOfDeath
 {
-    Unknown, Bludgeoning, Gravity, Blast, Strangulation, Suffocation, Mauling, Gunshots, Crushing, Drowning,
-    Abandoned, Electrocution, Kicking, Burning, Stabbing, Fan, Inertia, Snipped,
+    Unknown, Mauling, Crushing,
 }
 
 public class DeadBodyInfo : MonoBehaviour
 {
-    public PlayerControllerB playerScript;
 }
 
 public class EnemyAI : MonoBehaviour

@@ -9,13 +9,12 @@ namespace JLL.Components;
 
 public class JRandomPropPlacer : MonoBehaviour
 {
-    public int spawnAmount = 12;
     public NavMeshSurface navMeshSurface;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnProps()
     {
-        Console.Out.WriteLine($"[Game] JRandomPropPlacer: {spawnAmount} props placed; rebuilding the outdoor and custom navmeshes.");
+        Console.Out.WriteLine($"[Game] JRandomPropPlacer: props placed; rebuilding the outdoor and custom navmeshes.");
         GameObject.FindGameObjectWithTag("OutsideAINode").gameObject.GetComponent<NavMeshSurface>().BuildNavMesh();
         if (navMeshSurface != null) navMeshSurface.BuildNavMesh();
     }

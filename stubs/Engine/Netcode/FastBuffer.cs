@@ -3,7 +3,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Text;
 using Unity.Collections;
 
 namespace Unity.Netcode;
@@ -29,10 +28,10 @@ public sealed class FastBufferWriter : IDisposable
     public void WriteValueSafe<T>(in T value) where T : unmanaged =>
         Write(MemoryMarshal.AsBytes(new ReadOnlySpan<T>(in value)));
 
-    // An int length in chars, then UTF-16 chars, or one byte a char.
-    public void WriteValueSafe(string s, bool oneByteChars = false)
+    // An int length in chars, then UTF-16 chars.
+    public void WriteValueSafe(string s)
     {
-        var chars = oneByteChars ? Encoding.Latin1.GetBytes(s) : MemoryMarshal.AsBytes(s.AsSpan()).ToArray();
+        var chars = MemoryMarshal.AsBytes(s.AsSpan()).ToArray();
         Reserve(sizeof(int) + chars.Length);
         WriteValueSafe(s.Length);
         Write(chars);
@@ -82,15 +81,15 @@ public sealed class FastBufferReader
     public void ReadValueSafe<T>(out T value) where T : unmanaged =>
         value = MemoryMarshal.Read<T>(Take(Unsafe.SizeOf<T>()));
 
-    public void ReadValueSafe(out string s, bool oneByteChars = false)
+    public void ReadValueSafe(out string s)
     {
         if (Length - Position < sizeof(int)) throw Past(sizeof(int));
         var length = MemoryMarshal.Read<int>(buffer.AsSpan(Position));
-        long bytes = oneByteChars ? length : 2L * length;
+        long bytes = 2L * length;
         if (length < 0 || bytes > Length - Position - sizeof(int)) throw Past(bytes);
         Position += sizeof(int);
         var chars = Take((int)bytes);
-        s = oneByteChars ? Encoding.Latin1.GetString(chars) : new string(MemoryMarshal.Cast<byte, char>(chars));
+        s = new string(MemoryMarshal.Cast<byte, char>(chars));
     }
 
     // Reads size bytes into value at offset (a null array is made big enough).

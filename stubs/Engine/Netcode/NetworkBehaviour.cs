@@ -22,6 +22,4 @@ public abstract class NetworkBehaviour : MonoBehaviour
     }
 
     public bool IsServer => NetworkManager is var m && m != null && m.IsServer;
-    public bool IsHost => NetworkManager is var m && m != null && m.IsHost;
-    public bool IsClient => NetworkManager is var m && m != null && m.IsClient;
 }

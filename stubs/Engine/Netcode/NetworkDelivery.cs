@@ -3,9 +3,6 @@ namespace Unity.Netcode;
 
 public enum NetworkDelivery
 {
-    Unreliable,
-    UnreliableSequenced,
-    Reliable,
     ReliableSequenced,
     ReliableFragmentedSequenced,
 }

@@ -24,7 +24,6 @@ public class NetworkManager : MonoBehaviour
     private const int JoinTimeoutMs = 5000;
 
     private Session session;
-    private readonly List<ulong> announced = new(); // ids already known, so each leaving one is announced once
 
     public static NetworkManager Singleton { get; private set; }
 
@@ -34,13 +33,11 @@ public class NetworkManager : MonoBehaviour
     // Host included; a client keeps the list the host sent last.
     public IReadOnlyList<ulong> ConnectedClientsIds { get; private set; } = Array.Empty<ulong>();
     public bool IsServer { get; private set; }
-    public bool IsHost => IsServer;
-    public bool IsClient => session != null;
     public bool IsListening => session != null;
     public CustomMessagingManager CustomMessagingManager { get; private set; }
     public NetworkSpawnManager SpawnManager { get; } = new();
 
-    // Main thread, whenever an id leaves ConnectedClientsIds.
+    // Main thread, on a client, with the host's id when the connection to the host is lost.
     public event Action<ulong> OnClientDisconnectCallback;
 
     private void Awake()
@@ -105,7 +102,6 @@ public class NetworkManager : MonoBehaviour
         LocalClientId = 0;
         ConnectedClientsIds = Array.Empty<ulong>();
         CustomMessagingManager = null;
-        announced.Clear();
     }
 
     internal static void Log(string text)
@@ -136,7 +132,6 @@ public class NetworkManager : MonoBehaviour
         LocalClientId = localId;
         ConnectedClientsIds = ids;
         CustomMessagingManager = new CustomMessagingManager(this);
-        s.Inbox.Enqueue(Announce);
     }
 
     // Main thread: runs what the session's threads queued; a Shutdown meanwhile drops the rest.
@@ -157,17 +152,6 @@ public class NetworkManager : MonoBehaviour
             var frame = Frame(IdsFrame, w => WriteIds(w, ids));
             lock (s.Links) foreach (var id in ids) s.Links.GetValueOrDefault(id)?.Send(frame);
         }
-        Announce();
-    }
-
-    private void Announce()
-    {
-        foreach (var id in announced.Except(ConnectedClientsIds).ToList())
-        {
-            announced.Remove(id);
-            OnClientDisconnectCallback?.Invoke(id);
-        }
-        announced.AddRange(ConnectedClientsIds.Except(announced).ToList());
     }
 
     // Main thread: a socket closed. On the host a client left; on a client the host is gone.
@@ -180,9 +164,8 @@ public class NetworkManager : MonoBehaviour
             return;
         }
         Log("The host closed the connection.");
-        var gone = announced.ToArray();
         Shutdown();
-        foreach (var id in gone) OnClientDisconnectCallback?.Invoke(id);
+        OnClientDisconnectCallback?.Invoke(ServerClientId);
     }
 
     // Host thread: a new client gets the next id at once, and joins the list on the main thread.

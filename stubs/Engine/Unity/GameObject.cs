@@ -14,8 +14,6 @@ public sealed class GameObject : Object
     internal readonly List<Component> Components = new();
     private bool active = true;
 
-    public GameObject() : this("New Game Object") { }
-
     public GameObject(string name)
     {
         this.name = name;

@@ -69,7 +69,7 @@ namespace Unity.AI.Navigation
 
         /// <summary>Stand-in: completed builds, blocking or asynchronous, and asynchronous builds in flight.</summary>
         public int StandInBuilds { get; private set; }
-        public int StandInPending => AsyncOperation.Running.Count(o => o.finish.Target == this && !o.cancelled);
+        public int StandInPending => AsyncOperation.Running.Count(o => ReferenceEquals(o.finish.Target, this) && !o.cancelled);
 
         /// <summary>Stand-in: whether the current data is registered with the navigation world.</summary>
         public bool StandInDataAdded { get; private set; }

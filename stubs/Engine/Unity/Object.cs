@@ -7,7 +7,7 @@ using System.Linq;
 namespace UnityEngine;
 
 [Flags]
-public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
+public enum HideFlags { HideAndDontSave = 61 }
 
 public class Object
 {
@@ -34,8 +34,6 @@ public class Object
     {
         if (obj is not null && !obj.destroyed) EngineLoop.PendingDestroy.Add(obj);
     }
-
-    public static void DestroyImmediate(Object obj) => EngineLoop.DestroyNow(obj);
 
     public static void DontDestroyOnLoad(Object target) { }
 

@@ -32,10 +32,7 @@ namespace UnityEngine
                 }
                 return (Material[])shared.Clone();
             }
-            set => shared = (Material[])value.Clone();
         }
-
-        public Material material => materials.FirstOrDefault();
 
         internal override void OnCloned()
         {

@@ -10,7 +10,7 @@ namespace UnityEngine
 {
     public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
     public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum FilterMode { Bilinear }
 
     public abstract class Texture : Object
     {
@@ -193,7 +193,7 @@ namespace UnityEngine.Rendering
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+    public enum Allocator { Temp }
 
     public struct NativeArray<T> : IDisposable where T : struct
     {
