@@ -1,4 +1,4 @@
-// The stand-in game's typed commands (HOST.md's list); each prints what it did or what it reads.
+// The stand-in game's typed commands (README.md's list); each prints what it did or what it reads.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -69,7 +69,7 @@ internal static class Commands
             case "tip": Say($"Cursor tip: \"{Me.cursorTip.text}\""); break;
             case "fired": GameNetworkManager.Instance.ResetSavedGameValues(); Say("The crew is fired."); break;
             case "delete" when rest.StartsWith("save "): ES3.DeleteFile(rest.Substring(5).Trim()); break;
-            default: Say($"Unknown command: {line} (HOST.md lists the commands)."); break;
+            default: Say($"Unknown command: {line} (README.md lists the commands)."); break;
         }
     }
 
@@ -107,8 +107,10 @@ internal static class Commands
     private static void Jump()
     {
         float before = Me.sprintMeter;
+        // The game takes a jump from its owner while controlled, alive and not exhausted.
+        bool jumps = Me.IsOwner && Me.isPlayerControlled && !Me.isPlayerDead && !Me.isExhausted;
         typeof(PlayerControllerB).GetMethod("Jump_performed", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Me, null);
-        Say(Me.sprintMeter != before ? $"You jump: stamina {before:0.000} -> {Me.sprintMeter:0.000}." : $"You cannot jump now (stamina {before:0.000}, exhausted {YesNo(Me.isExhausted)}, dead {YesNo(Me.isPlayerDead)}).");
+        Say(jumps ? $"You jump: stamina {before:0.000} -> {Me.sprintMeter:0.000}." : $"You cannot jump now (stamina {before:0.000}, exhausted {YesNo(Me.isExhausted)}, dead {YesNo(Me.isPlayerDead)}).");
     }
 
     private static void Land()
@@ -183,11 +185,9 @@ internal static class Commands
         var targets = Scene.Radar.radarTargets;
         for (int i = 0; i < targets.Count; i++)
         {
-            // Valid as the radar counts it: non-players always, players while controlled, dead or redirected.
             var p = targets[i].transform.GetComponent<PlayerControllerB>();
-            bool valid = targets[i].isNonPlayer || p.isPlayerControlled || p.isPlayerDead || p.redirectToEnemy != null;
-            string state = targets[i].isNonPlayer ? "non-player" : p.isPlayerDead ? "dead" : p.isPlayerControlled ? "controlled" : "not controlled";
-            Say($"Radar {i}: {targets[i].name}, {(valid ? "valid" : "not valid")}, {state}");
+            Say($"Radar {i}: {targets[i].name}, " + (targets[i].isNonPlayer ? "non-player" :
+                $"{(p.isPlayerControlled ? "controlled" : "not controlled")}, {(p.isPlayerDead ? "dead" : "alive")}{(p.redirectToEnemy != null ? ", redirected" : "")}"));
         }
     }
 
@@ -251,8 +251,7 @@ internal static class Commands
         var eyes = Me.gameplayCamera.transform;
         var toScreen = Scene.Radar.mesh.transform.position - eyes.position;
         eyes.rotation = Quaternion.LookRotation(atMonitor ? toScreen : -toScreen);
-        Say($"You look {(atMonitor ? "at" : "away from")} the ship monitor: {toScreen.magnitude:0.0} units away, {Vector3.Angle(eyes.forward, toScreen):0}° off" +
-            (atMonitor && toScreen.magnitude > 8f ? " (too far to control it)." : "."));
+        Say($"You look {(atMonitor ? "at" : "away from")} the ship monitor: {toScreen.magnitude:0.0} units away, {Vector3.Angle(eyes.forward, toScreen):0}° off.");
     }
 
     private static void Key(string key)

@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Multipla.Recordings;
 using Xunit;
 
@@ -57,6 +61,26 @@ public class RecordingTests
         File.Copy(Path.Combine(Own, name), Path.Combine(Save, name));
         Game.Run("delete save SaveFile1");
         Assert.False(Directory.Exists(Save));
+    }
+
+    // `nagrania strona` opens the local web page: the address the game opened serves the page
+    // and lists the recording this game just made.
+    [Fact]
+    public async Task WebPageOpensOnTheGamesRecordings()
+    {
+        Game.Fresh();
+        var name = Die("Crushing");
+        Game.Run("revive");
+        var shown = Game.Run("terminal nagrania strona");
+        var address = Regex.Match(shown, @"Application\.OpenURL: (\S+)").Groups[1].Value;
+        Assert.Contains(string.Join("\n  ", RecordingTexts.WebPageOpened(address).Trim('\n').Split('\n')), shown);
+
+        using var http = new HttpClient();
+        Assert.Contains("<title>Nagrania</title>", await http.GetStringAsync(address));
+        using var list = JsonDocument.Parse(await http.GetStringAsync(address + "recordings"));
+        var made = RecordingFile.Read(File.ReadAllBytes(Path.Combine(Own, name))).Info.RecordedAtUtc.ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture);
+        var item = Assert.Single(list.RootElement.EnumerateArray(), r => r.GetProperty("recordedAt").GetString() == made);
+        Assert.Equal("Crushing", item.GetProperty("cause").GetString());
     }
 
     // RecordMyDeaths off: dying records nothing.

@@ -18,7 +18,7 @@ public class StartupTests(GameFixture game)
     }
 
     // Switched off at startup, or with the other mapper plugin loaded, each feature leaves the game's
-    // own behaviour: vanilla stamina (0.08 a jump, 5 s drain, exhausted until 0.2), the
+    // own behaviour: vanilla stamina (0.08 a jump, 5 s drain, exhausted until 0.2, the game's bar), the
     // blocking outdoor navmesh build, and the stock Mapper, not in the shop.
     [Fact]
     public void FeaturesStandDownAtStartup()
@@ -34,6 +34,7 @@ public class StartupTests(GameFixture game)
         var meter = StaminaGameTests.Read(sprint);
         Assert.True(meter.Exhausted, sprint);
         Assert.InRange(meter.Stamina, 0.1f, 0.2f);
+        Assert.Equal(0.29767f + 0.61333f * meter.Stamina, meter.Fill, 2);   // the game's bar spans the whole meter
 
         Assert.Contains("done, bakedNavMesh True", host.Run("land", "done"));
         Assert.Contains("not for sale", host.Run("terminal buy mapper", "Terminal:"));

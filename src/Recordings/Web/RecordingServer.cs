@@ -323,7 +323,7 @@ namespace Multipla.Recordings.Web
 body{font:15px sans-serif;margin:0 16px;background:#16181b;color:#ddd}h1{font-size:20px}
 #list{display:flex;flex-wrap:wrap;gap:12px;margin-bottom:16px}.m{font-size:12px;color:#999}
 .r{width:250px;background:#24272c;border-radius:6px;padding:8px;cursor:pointer}.r:hover{background:#31353b}
-.r img{width:100%;aspect-ratio:4/3;object-fit:cover;background:#000;display:block}
+.r img{width:100%;aspect-ratio:16/9;object-fit:contain;background:#000;display:block}
 #player{display:none;margin-bottom:16px}#v{max-width:100%;max-height:65vh;background:#000;display:block}
 #bar{display:flex;gap:8px;align-items:center;margin-top:6px;max-width:900px}#seek{flex:1}
 </style></head><body><h1>Nagrania: chwile przed śmiercią</h1>

@@ -84,7 +84,8 @@ public class PlayerControllerB : NetworkBehaviour
             isExhausted = false;
         }
 
-        sprintMeterUI.fillAmount = Mathf.Lerp(0.29767f, 0.911f, (sprintMeter - 0.1f) / 0.9f);
+        // The bar spans the whole meter, 0 to 1, the hidden part below empty included.
+        sprintMeterUI.fillAmount = Mathf.Lerp(0.29767f, 0.911f, sprintMeter);
     }
 
     // The jump input's callback; the stand-in game invokes it by reflection.

@@ -14,7 +14,7 @@ public class JRandomPropPlacer : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnProps()
     {
-        Console.Out.WriteLine($"[Game] JRandomPropPlacer: props placed; rebuilding the outdoor and custom navmeshes.");
+        Console.Out.WriteLine("[Game] JRandomPropPlacer: props placed; rebuilding the outdoor and custom navmeshes.");
         GameObject.FindGameObjectWithTag("OutsideAINode").gameObject.GetComponent<NavMeshSurface>().BuildNavMesh();
         if (navMeshSurface != null) navMeshSurface.BuildNavMesh();
     }

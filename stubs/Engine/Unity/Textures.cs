@@ -29,8 +29,14 @@ namespace UnityEngine
 
     public sealed class Texture2D : Texture
     {
-        public Texture2D(int width, int height, TextureFormat textureFormat = TextureFormat.RGBA32, bool mipChain = true) =>
+        // RGB24 keeps no alpha: its pixels are opaque whatever alpha they are set with.
+        private readonly bool opaque;
+
+        public Texture2D(int width, int height, TextureFormat textureFormat = TextureFormat.RGBA32, bool mipChain = true)
+        {
             Resize(width, height);
+            opaque = textureFormat == TextureFormat.RGB24;
+        }
 
         public bool Reinitialize(int width, int height)
         {
@@ -43,7 +49,11 @@ namespace UnityEngine
         public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors)
         {
             for (var row = 0; row < blockHeight; row++)
+            {
                 Array.Copy(colors, row * blockWidth, pixels, (y + row) * width + x, blockWidth);
+                if (opaque)
+                    for (var i = (y + row) * width + x; i < (y + row) * width + x + blockWidth; i++) pixels[i].a = 255;
+            }
         }
 
         /// <summary>Pixels already live in the texture; nothing is uploaded.</summary>
