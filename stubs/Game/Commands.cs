@@ -107,8 +107,7 @@ internal static class Commands
     private static void Jump()
     {
         float before = Me.sprintMeter;
-        // The game takes a jump from its owner while controlled, alive and not exhausted.
-        bool jumps = Me.IsOwner && Me.isPlayerControlled && !Me.isPlayerDead && !Me.isExhausted;
+        bool jumps = Me.StandInCanJump;
         typeof(PlayerControllerB).GetMethod("Jump_performed", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Me, null);
         Say(jumps ? $"You jump: stamina {before:0.000} -> {Me.sprintMeter:0.000}." : $"You cannot jump now (stamina {before:0.000}, exhausted {YesNo(Me.isExhausted)}, dead {YesNo(Me.isPlayerDead)}).");
     }

@@ -88,10 +88,13 @@ public class PlayerControllerB : NetworkBehaviour
         sprintMeterUI.fillAmount = Mathf.Lerp(0.29767f, 0.911f, sprintMeter);
     }
 
+    /// <summary>Stand-in: whether the game takes a jump now (its owner, controlled, alive, not exhausted).</summary>
+    public bool StandInCanJump => IsOwner && isPlayerControlled && !isPlayerDead && !isExhausted;
+
     // The jump input's callback; the stand-in game invokes it by reflection.
     private void Jump_performed()
     {
-        if (!IsOwner || !isPlayerControlled || isPlayerDead || isExhausted) return;
+        if (!StandInCanJump) return;
         sprintMeter = Mathf.Clamp(sprintMeter - 0.08f, 0f, 1f);
     }
 
