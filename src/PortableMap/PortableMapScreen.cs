@@ -103,7 +103,8 @@ internal sealed class PortableMapScreen : MonoBehaviour
     {
         var radar = StartOfRound.Instance.mapScreen;
         var body = device.GetComponentInChildren<MeshRenderer>();
-        var source = body?.materials.FirstOrDefault(m => m.name.StartsWith(ScreenMaterialPrefix));
+        var materials = body?.materials;
+        var source = materials?.FirstOrDefault(m => m.name.StartsWith(ScreenMaterialPrefix));
         if (source == null)
         {
             Plugin.Log.LogError("Mapper has no MapScreen material; its screen stays off.");
@@ -117,7 +118,7 @@ internal sealed class PortableMapScreen : MonoBehaviour
         var screen = device.gameObject.AddComponent<PortableMapScreen>();
         screen.device = device;
         screen.body = body;
-        screen.screenMaterial = source;
+        screen.materials = materials;
         screen.cam = cameraObject.GetComponent<Camera>();
         // Kept off; LateUpdate turns it on only for frames whose render is due.
         screen.cam.enabled = false;
@@ -174,7 +175,7 @@ internal sealed class PortableMapScreen : MonoBehaviour
 
     private MapDevice device;
     private MeshRenderer body;
-    private Material screenMaterial;
+    private Material[] materials;
     private Camera cam;
     private RenderTexture texture;
     private Light mapLight;
@@ -400,8 +401,8 @@ internal sealed class PortableMapScreen : MonoBehaviour
         }
         texture.Release();
         Destroy(texture);
-        // The material is the instance this renderer made through materials, so it is destroyed
-        // with the screen.
-        Destroy(screenMaterial);
+        // The materials are the instances this renderer made through materials, so they are
+        // destroyed with the screen.
+        foreach (var material in materials) Destroy(material);
     }
 }

@@ -28,8 +28,8 @@ internal sealed class PieceAssembly
     public static PieceAssembly? Continue(PieceAssembly? current, long id, int fileBytes, int offset, byte[] piece)
     {
         // Offset 0 always starts a new assembly and discards the current one, so a file sent again
-        // starts over.
-        PieceAssembly? assembly = offset == 0 ? new PieceAssembly(id, fileBytes) : current;
+        // starts over. A false size starts none.
+        PieceAssembly? assembly = offset == 0 ? (FilePieces.IsValidSize(fileBytes) ? new PieceAssembly(id, fileBytes) : null) : current;
         return assembly != null && assembly.Id == id && assembly.File.Length == fileBytes
                && assembly.TryAdd(offset, piece)
             ? assembly

@@ -32,6 +32,7 @@ public class TransferTests
         Assert.Null(PieceAssembly.Continue(a, 8, 6, 3, [4]));          // another file's piece
         Assert.Null(PieceAssembly.Continue(a, 7, 7, 3, [4]));          // another size
         Assert.Null(PieceAssembly.Continue(null, 7, 6, 3, [4]));       // nothing to continue
+        Assert.Null(PieceAssembly.Continue(null, 7, -1, 0, [1]));      // a false size
         Assert.False(a.TryAdd(3, [4, 5, 6, 7]));                        // overrun
         Assert.Same(a, PieceAssembly.Continue(a, 7, 6, 3, [4, 5, 6]));
         Assert.True(a.IsComplete);
