@@ -103,7 +103,7 @@ internal static class StaminaPatches
 
         // This is stamped on every frame the meter stays below empty, so the rest counts from the
         // last such frame.
-        if (__instance.sprintMeter < 0.1f) emptyAt = UnityEngine.Time.time;
+        if (__instance.sprintMeter < StaminaRules.VanillaEmpty) emptyAt = UnityEngine.Time.time;
 
         var ui = __instance.sprintMeterUI;
         var defaultColor = normalColor ??= ui.color;
