@@ -14,9 +14,9 @@ namespace Multipla;
 
 // One entry point for all features; they share a single Harmony instance.
 [BepInPlugin(Guid, Name, Version)]
-[BepInDependency("T-Rizzle.NavMeshLib", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("JacobG5.JLL", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("butterystancakes.lethalcompany.restoremapper", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(OutsideNavMesh.NavMeshLibGuid, BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(JllPropNavMesh.JllGuid, BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(PortableMapPatches.RestoreMapperGuid, BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency(Recordings.DeathCause.CoronerGuid, BepInDependency.DependencyFlags.SoftDependency)]
 public sealed class Plugin : BaseUnityPlugin
 {

@@ -48,8 +48,8 @@ internal static class JllPropNavMesh
         // settings message always has a value to send.
         if (!Chainloader.PluginInfos.ContainsKey(JllGuid)) return;
 
-        var placer = AccessTools.TypeByName("JLL.Components.JRandomPropPlacer");
-        var spawn = AccessTools.Method(placer, "SpawnProps");
+        var placer = AccessTools.TypeByName(JllPropNavMeshIl.PlacerType);
+        var spawn = AccessTools.Method(placer, JllPropNavMeshIl.SpawnMethod);
         if (spawn == null)
         {
             Plugin.Log.LogError("JLL.Components.JRandomPropPlacer.SpawnProps not found in this JLL version; its navmesh rebuild stays vanilla.");

@@ -36,7 +36,7 @@ internal static class OutsideNavMeshIl
     /// StartRebuild.
     /// </summary>
     public static readonly IlPattern BakedFlag = new("SpawnOutsideHazards: bakedNavMesh = true after the rebuild call", 1,
-        new IlStep("call", Member: "StartRebuild"),
+        new IlStep("call", Member: RebuildMethod),
         new IlStep("ldarg.0"),
         new IlStep("ldc.i4.1"),
         new IlStep("stfld", Member: "bakedNavMesh"));
