@@ -51,8 +51,7 @@ internal static class ConfigSync
 
         // Capacity 1 holds just the version byte.
         using var writer = new FastBufferWriter(1, Unity.Collections.Allocator.Temp);
-        byte version = ProtocolVersion;
-        writer.WriteValueSafe(in version);
+        writer.WriteValueSafe(ProtocolVersion);
         NetworkManager.Singleton.CustomMessagingManager.SendNamedMessage(
             RequestMessage, NetworkManager.ServerClientId, writer);
     }
@@ -67,14 +66,12 @@ internal static class ConfigSync
         // 1 version + 1 bool + 3 floats × 4 + 1 bool + 4 int + 4 float = 23 bytes. Changing the
         // fields needs the size, OnSettings's reads and ProtocolVersion changed together.
         using var writer = new FastBufferWriter(1 + 1 + 3 * 4 + 1 + 4 + 4, Unity.Collections.Allocator.Temp);
-        byte version = ProtocolVersion;
-        writer.WriteValueSafe(in version);
+        writer.WriteValueSafe(ProtocolVersion);
         writer.WriteValueSafe(stamina.Enabled);
         writer.WriteValueSafe(stamina.DurationMultiplier);
         writer.WriteValueSafe(stamina.JumpCostMultiplier);
         writer.WriteValueSafe(stamina.RestAfterEmptySeconds);
-        bool propsAsync = Performance.JllPropNavMesh.Active;
-        writer.WriteValueSafe(propsAsync);
+        writer.WriteValueSafe(Performance.JllPropNavMesh.Active);
         writer.WriteValueSafe(map.Price);
         writer.WriteValueSafe(map.BatterySeconds);
         NetworkManager.Singleton.CustomMessagingManager.SendNamedMessage(SettingsMessage, clientId, writer);

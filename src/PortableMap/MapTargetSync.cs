@@ -41,8 +41,7 @@ internal static class MapTargetSync
         if (clients.Count == 0) return;
         // 1 version + 2 ulongs: the map and its target.
         using var writer = new FastBufferWriter(1 + 8 + 8, Allocator.Temp);
-        byte version = ProtocolVersion;
-        writer.WriteValueSafe(in version);
+        writer.WriteValueSafe(ProtocolVersion);
         writer.WriteValueSafe(mapId);
         writer.WriteValueSafe(targetId);
         NetworkManager.Singleton.CustomMessagingManager.SendNamedMessage(TargetMessage, clients, writer);

@@ -329,9 +329,9 @@ internal sealed class PortableMapScreen : MonoBehaviour
         {
             Radar.contourMap = GameObject.FindGameObjectWithTag("TerrainContourMap");
         }
-        // Placed 1.5 below a living player's head, otherwise below the target position. This is
-        // the same value as ContourBelowTarget.
-        contourHeight = (player != null && !player.isPlayerDead ? player.playerGlobalHead.position.y : position.y) - 1.5f;
+        // Placed ContourBelowTarget below a living player's head, otherwise below the target
+        // position.
+        contourHeight = (player != null && !player.isPlayerDead ? player.playerGlobalHead.position.y : position.y) - PortableMapRules.ContourBelowTarget;
 
         cam.transform.position = position + Vector3.up * PortableMapRules.CameraHeight;
         (cam.nearClipPlane, cam.farClipPlane) = PortableMapRules.ClipPlanes(location, Radar.cameraNearPlane, Radar.cameraFarPlane);
