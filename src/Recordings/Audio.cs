@@ -155,14 +155,14 @@ internal sealed class AudioTap : MonoBehaviour, IMicrophoneSubscriber
     /// <summary>
     /// That is 960 and 2400 samples at 16 kHz.
     /// </summary>
-    private readonly SampleQueue voiceQueue = new((int)(VoicePrefillSeconds * 16000), (int)(VoiceMaxLagSeconds * 16000));
-    // 122 seconds at 16 kHz.
-    private readonly AudioRing heard = new(16000 * 122);
+    private readonly SampleQueue voiceQueue = new((int)(VoicePrefillSeconds * RecordingRules.AudioSampleRate), (int)(VoiceMaxLagSeconds * RecordingRules.AudioSampleRate));
+    // MaxKeptSeconds, 122 seconds, at 16 kHz.
+    private readonly AudioRing heard = new((int)(RecordingRules.AudioSampleRate * RecordingRules.MaxKeptSeconds));
     /// <summary>
     /// Both rings get exactly one write per heard sample and are cleared together, so Latest
     /// returns two streams of equal length that end at the same moment.
     /// </summary>
-    private readonly AudioRing voice = new(16000 * 122);
+    private readonly AudioRing voice = new((int)(RecordingRules.AudioSampleRate * RecordingRules.MaxKeptSeconds));
 
     // Guards the rings and the resamplers between the audio threads and the
     // game thread.
@@ -208,7 +208,7 @@ internal sealed class AudioTap : MonoBehaviour, IMicrophoneSubscriber
     // write from the listener.
     public (short[] Heard, short[] Voice, long LastWriteTimestamp) Latest(float seconds)
     {
-        var count = (int)(seconds * 16000);
+        var count = (int)(seconds * RecordingRules.AudioSampleRate);
         lock (gate)
         {
             // Taken under one lock, so both streams and the timestamp come from the same moment.
@@ -218,7 +218,7 @@ internal sealed class AudioTap : MonoBehaviour, IMicrophoneSubscriber
 
     private void Awake()
     {
-        listenerResampler = new Resampler(AudioSettings.outputSampleRate, 16000);
+        listenerResampler = new Resampler(AudioSettings.outputSampleRate, RecordingRules.AudioSampleRate);
         writeHeard = sample =>
         {
             heard.Write(sample);
@@ -277,7 +277,7 @@ internal sealed class AudioTap : MonoBehaviour, IMicrophoneSubscriber
             if (voiceResampler == null || voiceRate != format.SampleRate)
             {
                 voiceRate = format.SampleRate;
-                voiceResampler = new Resampler(voiceRate, 16000);
+                voiceResampler = new Resampler(voiceRate, RecordingRules.AudioSampleRate);
             }
 
             // Voice goes into the jitter queue rather than a ring; the listener drains it.

@@ -30,9 +30,9 @@ internal sealed class CopyTransfer
     // Nothing being sent and nothing in line.
     public bool IsIdle => File == null && waiting.Count == 0;
 
-    // The reader acknowledges every 64000 bytes and at the end of the file.
+    // The reader acknowledges every AckEveryPieces pieces (64000 bytes) and at the end of the file.
     public static bool IsAckDue(int receivedBytes, int fileBytes) =>
-        receivedBytes == fileBytes || receivedBytes % 64_000 == 0;
+        receivedBytes == fileBytes || receivedBytes % (AckEveryPieces * FilePieces.PieceBytes) == 0;
 
     // Whether this copy is the one being sent.
     public bool IsSending(int copyId) => File != null && CopyId == copyId;

@@ -2,7 +2,6 @@ using System;
 using GameNetcodeStuff;
 using System.Diagnostics;
 using System.Collections.Concurrent;
-using Multipla.Recordings;
 using System.Linq;
 using System.Threading;
 using UnityEngine;
@@ -96,7 +95,7 @@ internal sealed class DeathRecorder : MonoBehaviour
         var (heard, voice, latest) = tap.Latest(keptSeconds);
         // The window starts at the last listener write minus the heard length, so 30 s heard
         // ending at 100 s starts at 70 s. Without heard audio, the window simply ends now.
-        var start = heard.Length > 0 ? Seconds(latest) - heard.Length / 16000.0 : now - keptSeconds;
+        var start = heard.Length > 0 ? Seconds(latest) - heard.Length / (double)RecordingRules.AudioSampleRate : now - keptSeconds;
 
         // Frames older than the audio start are skipped, and each frame's time becomes
         // milliseconds from that start, so picture and sound line up.
@@ -112,7 +111,7 @@ internal sealed class DeathRecorder : MonoBehaviour
             round.gameStats.daysSpent + 1,
             DeathCause.Describe(player),
             DateTime.UtcNow);
-        var recording = new Recording(info, frames, 16000, heard, voice);
+        var recording = new Recording(info, frames, RecordingRules.AudioSampleRate, heard, voice);
         Plugin.Log.LogInfo($"Recorded the last {recording.DurationMs / 1000} s before the death of {info.Player} ({frames.Count} frames).");
 
         // The file is written off the game thread. Its result is queued for the game thread, and a

@@ -202,7 +202,7 @@ internal sealed class MonitorPlayback : MonoBehaviour
         if (speaker == null) { speaker = CreateSpeaker(monitor.mesh.transform); }
         speaker.volume = RecordingState.PlaybackVolume;
 
-        HUDManager.Instance.DisplayTip("Nagranie na monitorze", label);
+        HUDManager.Instance.DisplayTip(RecordingTexts.MonitorTitle, label);
     }
 
     private void Apply(bool playing, int positionMs)

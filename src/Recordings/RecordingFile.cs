@@ -11,8 +11,8 @@ internal static class RecordingFile
     /// only 1 or 2 through, every later check treats anything that is not 1 as 2.
     /// </summary>
     private const byte Version = 2;
-    // The earlier recordings ended without the speculator's own sound.
-    private const byte MixedSoundVersion = 1;
+    // The earlier recordings ended without the player's own voice.
+    private const byte GameSoundOnlyVersion = 1;
 
     private const uint Magic = 0x524B434C; // "LCKR"
 
@@ -76,7 +76,7 @@ internal static class RecordingFile
             var samples = Count(reader);
             var gameSound = ReadSamples(reader, samples);
             // Version 1 files have no voice block, so the voice comes back empty.
-            var voice = version == MixedSoundVersion ? Array.Empty<short>() : ReadSamples(reader, samples);
+            var voice = version == GameSoundOnlyVersion ? Array.Empty<short>() : ReadSamples(reader, samples);
 
             return new Recording(info, frames, sampleRate, gameSound, voice);
         }
@@ -86,7 +86,7 @@ internal static class RecordingFile
         }
     }
 
-    // Everything but the frames and the samples stays in the part of the recording a save window is allowed to read, a frame is fetched the moment it is ready to be seen and the sound the moment the player turns it on.
+    // Everything but the frames and the samples is read, so that a frame is fetched the moment it is due to be seen and the sound the moment the player turns it on.
     public static RecordingLayout ReadLayout(Stream stream)
     {
         // The stream stays open because ReadFrame later reads the frame offsets recorded here from
@@ -113,7 +113,7 @@ internal static class RecordingFile
             var samples = Count(reader);
             // Each sample takes two bytes. Version 1 stores game sound only, version 2 stores game
             // sound and voice. For example, 48000 samples in version 2 skip 192000 bytes.
-            Skip(stream, samples * 2L * (version == MixedSoundVersion ? 1 : 2));
+            Skip(stream, samples * 2L * (version == GameSoundOnlyVersion ? 1 : 2));
 
             return new RecordingLayout(info, frames,
                 Duration(frames.Length == 0 ? 0 : frames[^1].TimeMs, samples, sampleRate));
@@ -152,9 +152,9 @@ internal static class RecordingFile
             if (reader.ReadUInt32() != Magic) throw new InvalidDataException("Not a Multipla recording.");
 
             var version = reader.ReadByte();
-            if (version != Version && version != MixedSoundVersion)
+            if (version != Version && version != GameSoundOnlyVersion)
                     throw new InvalidDataException(
-                        $"Recording format {version}, this version of the mod reads {MixedSoundVersion} and {Version}.");
+                        $"Recording format {version}, this version of the mod reads {GameSoundOnlyVersion} and {Version}.");
 
             var info = new RecordingInfo(
                 reader.ReadString(),

@@ -18,7 +18,7 @@ internal sealed class RecordingFolder
 
     public IReadOnlyList<Entry> Files => Entries;
 
-    // One reading of the save window's index, ignoring the files that have gone since.
+    // The folder is read once, on first use; files that have gone since are not noticed.
     private List<Entry> Entries => entries ??= Load();
 
     public Entry? Save(byte[] file)
@@ -119,7 +119,7 @@ internal sealed class RecordingFolder
                 using var stream = File.OpenRead(path);
                 result.Add(new Entry(path, RecordingFile.ReadInfo(stream), (int)stream.Length));
             }
-            // A half-written file belongs to the game writing it, and one of an unknown version to another take of the mod: the others are still listed.
+            // A half-written file belongs to the game writing it, and one of an unknown version to another version of the mod: the others are still listed.
             catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException)
             {
                 Plugin.Log.LogWarning($"Recording {path} is left out of the list: {e.Message}");
@@ -128,6 +128,6 @@ internal sealed class RecordingFolder
         return result;
     }
 
-    // Bytes is the file's length on disk, which is what "another take" is decided by.
+    // Bytes is the file's length on disk, which tells a recording from another one of the same name.
     public readonly record struct Entry(string Path, RecordingInfo Info, int Bytes);
 }

@@ -8,8 +8,8 @@ using System.Linq;
 internal static class RecordingLibrary
 {
     public static readonly string Root = RecordingRules.Root(UnityEngine.Application.persistentDataPath);
-    public static readonly RecordingFolder Own = new(Path.Combine(Root, "Moje"));
-    public static readonly RecordingFolder Others = new(Path.Combine(Root, "Od innych"));
+    public static readonly RecordingFolder Own = new(Path.Combine(Root, RecordingRules.OwnFolder));
+    public static readonly RecordingFolder Others = new(Path.Combine(Root, RecordingRules.OthersFolder));
 
     private static RecordingFolder? lobby;
     public static RecordingFolder Lobby => lobby ?? throw new InvalidOperationException(

@@ -182,8 +182,7 @@ namespace Multipla.Recordings
             // host without Multipla it never does.
             if (clientList == null)
             {
-                return "\nHost nie przysłał listy nagrań. Nagrania działają tylko wtedy, " +
-                       "gdy host też ma Multiplę.\n\n";
+                return RecordingTexts.NoListFromHost;
             }
 
             switch (command.Action)
@@ -198,7 +197,7 @@ namespace Multipla.Recordings
                     return RecordingTexts.AskedToPlay(command.Number);
                 case TerminalAction.Stop:
                     Ask(RecordingRequest.Stop, 0);
-                    return "\nPoproszono hosta o zatrzymanie nagrania.\n\n";
+                    return RecordingTexts.AskedToStop;
                 default:
                     return RecordingTexts.List(clientList);
             }
@@ -211,9 +210,8 @@ namespace Multipla.Recordings
         {
             if (IsHost)
             {
-                // The host acts for itself with sender id 0, which is
-                // NetworkManager.ServerClientId.
-                shared.Handle(0, request, number);
+                // The host acts for itself, with its own client id as the sender.
+                shared.Handle(NetworkManager.ServerClientId, request, number);
             }
             else
             {
@@ -638,10 +636,9 @@ namespace Multipla.Recordings
         // length; the reader checks them before reading the bytes.
         private static void WritePiece(FastBufferWriter writer, byte[] file, int offset, int length)
         {
-            int fileBytes = file.Length;
             // The field order here must match ReadPiece: file size, offset, length, then the
             // bytes.
-            writer.WriteValueSafe(fileBytes);
+            writer.WriteValueSafe(file.Length);
             writer.WriteValueSafe(offset);
             writer.WriteValueSafe(length);
             // The library's argument order is size, then offset: this writes `length` bytes of the

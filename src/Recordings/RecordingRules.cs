@@ -146,7 +146,7 @@ static class RecordingRules
             player = player[..MaxPlayerNameInFileName];
         }
 
-        return string.Format("{0:yyyyMMdd-HHmmss-fff}-{1}{2}", info.RecordedAtUtc, player, ".lckrec");
+        return string.Format("{0:yyyyMMdd-HHmmss-fff}-{1}{2}", info.RecordedAtUtc, player, RecordingFile.Extension);
     }
 
     public static int Seek(int positionMs, int deltaMs, int durationMs)

@@ -61,14 +61,13 @@ static class RecordingState
                                      "Nagrywa chwile przed Twoją śmiercią (obraz, dźwięk gry i Twój głos, gdy go nadajesz) "
                                      + "i wysyła je do hosta. Wyłączone: Twoje śmierci nie są nagrywane, nagrania innych dalej "
                                      + "można oglądać.");
-        // The upper bound repeats RecordingRules.MaxSecondsBeforeDeath as a literal, so both must
-        // change together. MaxKeptSeconds depends on it.
+        // MaxKeptSeconds depends on the upper bound.
         secondsBeforeDeath = config.Bind("Recordings", "SecondsBeforeDeath", RecordingRules.DefaultSecondsBeforeDeath,
                                          new ConfigDescription(
                                              "Ile sekund przed śmiercią obejmuje nagranie. Dłuższe nagranie dłużej się wysyła: "
                                              + "przy 24 kl./s minuta to ok. 11 MB, przy 30 kl./s ok. 12 MB. Nagranie większe niż 64 MB "
                                              + "nie jest wysyłane innym graczom.",
-                                             new AcceptableValueRange<int>(10, 120)));
+                                             new AcceptableValueRange<int>(10, RecordingRules.MaxSecondsBeforeDeath)));
         // 1 / FramesPerSecond is the capture interval, so the lower bound of 2 keeps it at most
         // half a second.
         framesPerSecond = config.Bind("Recordings", "FramesPerSecond", 24,

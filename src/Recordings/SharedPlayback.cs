@@ -73,12 +73,12 @@ internal sealed class SharedPlayback : MonoBehaviour
     {
         if (show == null)
         {
-            return "\nNic nie jest teraz odtwarzane.\n\n";
+            return RecordingTexts.NothingPlaying;
         }
 
         show = null;
         RecordingNetwork.Broadcast(new PlaybackEnd(playId));
-        return "\nNagranie zatrzymane.\n\n";
+        return RecordingTexts.Stopped;
     }
 
     public void Cancel()
