@@ -43,14 +43,14 @@ internal static class HarmonyIl
         foreach (var start in matches.AsEnumerable().Reverse())
         {
             int at = start + offset;
-            var kept = code[at];
+            var removed = code[at];
             // Called per location so each insertion gets its own instruction objects.
             var lines = replacement();
 
             // Branches that targeted the removed instruction now land on the replacement's first
             // instruction.
-            lines[0].MoveLabelsFrom(kept);
-            lines[0].MoveBlocksFrom(kept);
+            lines[0].MoveLabelsFrom(removed);
+            lines[0].MoveBlocksFrom(removed);
             code.RemoveAt(at);
             code.InsertRange(at, lines);
         }

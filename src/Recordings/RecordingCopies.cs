@@ -44,7 +44,7 @@ namespace Multipla.Recordings
             if (!FilePieces.IsValidSize(entry.Bytes))
             {
                 // Integer division rounds down, so 70,000,000 bytes shows as 66 MB.
-                Plugin.Log.LogWarning($"The recording {entry.Path} ({entry.Bytes / 1024 / 1024} MB) is over the 64 MB that can be sent; the other players do not get it.");
+                Plugin.Log.LogWarning($"The recording {entry.Path} ({entry.Bytes / 1024 / 1024} MB) is over the {FilePieces.MaxFileBytes / 1024 / 1024} MB that can be sent; the other players do not get it.");
                 return;
             }
 
@@ -221,7 +221,7 @@ namespace Multipla.Recordings
         {
             if (transfer.Stalled(Time.unscaledDeltaTime))
             {
-                Plugin.Log.LogWarning($"Player {client} has not confirmed recording copy {transfer.CopyId} for 10 s; it is dropped.");
+                Plugin.Log.LogWarning($"Player {client} has not confirmed recording copy {transfer.CopyId} for {CopyTransfer.StallSeconds} s; it is dropped.");
                 transfer.Stop();
                 RecordingNetwork.SendCopyGone(client, transfer.CopyId);
             }
