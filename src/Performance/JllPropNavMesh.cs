@@ -52,7 +52,7 @@ internal static class JllPropNavMesh
         var spawn = AccessTools.Method(placer, JllPropNavMeshIl.SpawnMethod);
         if (spawn == null)
         {
-            Plugin.Log.LogError("JLL.Components.JRandomPropPlacer.SpawnProps not found in this JLL version; its navmesh rebuild stays vanilla.");
+            Plugin.Log.LogError($"{JllPropNavMeshIl.PlacerType}.{JllPropNavMeshIl.SpawnMethod} not found in this JLL version; its navmesh rebuild stays vanilla.");
             return;
         }
         harmony.Patch(spawn, transpiler: new HarmonyMethod(typeof(JllPropNavMesh), nameof(Transpiler)));

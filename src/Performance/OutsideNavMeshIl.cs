@@ -17,9 +17,9 @@ namespace Multipla.Performance;
 internal static class OutsideNavMeshIl
 {
     /// <summary>
-    /// Must equal OutsideNavMesh.StartRebuild's name, which BakedFlag matches.
+    /// OutsideNavMesh.StartRebuild's name, which BakedFlag matches.
     /// </summary>
-    public const string RebuildMethod = "StartRebuild";
+    public const string RebuildMethod = nameof(OutsideNavMesh.StartRebuild);
 
     /// <summary>
     /// The four steps restrict the match to the BuildNavMesh call directly followed by the flag
